@@ -7,6 +7,9 @@ using log4net;
 using FenviVex.Deki.Caching;
 using FenviVex.Deki.Import;
 using FenviVex.Dream;
+using FenviVex.Tasking;
+using FenviVex.Web;
+using FenviVex.Xml;
 
 namespace FenviVex.Deki.Services {
 
@@ -343,7 +346,7 @@ namespace FenviVex.Deki.Services {
             return new DreamMessage(DreamStatus.Accepted, openHeaders, opDoc);
         }
 
-        public override IEnumerator<IYield> Start(XDoc config, Result result) {
+        protected override IEnumerator<IYield> Start(XDoc config, Result result) {
             yield return Coroutine.Invoke(base.Start, config, new Result());
             Plug dekiApi = Plug.New(Config["uri.deki"].AsUri.At("deki"))
                 .WithTimeout(TimeSpan.MaxValue);

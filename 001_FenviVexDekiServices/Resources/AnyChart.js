@@ -1,0 +1,1 @@
+// A blank placeholder: the chart script does not ship with the project.
