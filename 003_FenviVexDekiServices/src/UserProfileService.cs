@@ -110,7 +110,7 @@ namespace FenviVex.Deki.Services {
             yield return Coroutine.Invoke(AuthorizePropertiesRequest, XUri.Decode(context.GetParam("userid")), request, false, new Result());
 
             //Check all the property names in request
-            foreach(var propertyDoc in request.ToDocument()["properties/property"]) {
+            foreach(var propertyDoc in request.ToDocument()["property"]) {
                 AuthorizePropertyNamespaceWithError(propertyDoc["@name"].AsText);
             }
 
