@@ -86,6 +86,7 @@ namespace BackEnd.Stubs {
                     context.Response.Headers[header.Key] = header.Value;
                 }
                 context.Response.ContentType = reply.ContentType?.FullType;
+                context.Response.ContentLength64 = reply.Body.Length;
                 context.Response.OutputStream.Write(reply.Body);
                 context.Response.Close();
             } catch(Exception e) when(e is HttpListenerException || e is ObjectDisposedException || e is IOException) {
