@@ -183,8 +183,7 @@ namespace FenviVex.Dream {
             if(!response.HasException) {
                 return response.Value;
             }
-            var exception = response.Exception is TargetInvocationException ? response.Exception.InnerException : response.Exception;
-            return (exception as DreamAbortException)?.Response ?? DreamMessage.InternalError(exception.Message);
+            return (response.Exception as DreamAbortException)?.Response ?? DreamMessage.InternalError(response.Exception.Message);
         }
 
         internal virtual DreamFeatureHandler FindFeature(string verb, string[] segments, Dictionary<string, string> pathParams, ref string[] suffixes) {
