@@ -51,8 +51,12 @@ namespace BackEnd.Tests {
             return _http.Send(request);
         }
 
+        public static string Text(HttpResponseMessage response) {
+            return response.Content.ReadAsStringAsync().Result;
+        }
+
         public static XElement Xml(HttpResponseMessage response) {
-            return XElement.Parse(response.Content.ReadAsStringAsync().Result);
+            return XElement.Parse(Text(response));
         }
 
         public static StringContent XmlContent(string xml) {

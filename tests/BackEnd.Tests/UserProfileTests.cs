@@ -43,7 +43,7 @@ namespace BackEnd.Tests {
             var response = Call(HttpMethod.Get, "/users/=Alice/properties/fenvivex.userprofile%2523phone", BOB);
 
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
-            Assert.Equal("555-0101", response.Content.ReadAsStringAsync().Result);
+            Assert.Equal("555-0101", HostFixture.Text(response));
         }
 
         [Fact]
@@ -60,13 +60,13 @@ namespace BackEnd.Tests {
 
             Assert.Equal(HttpStatusCode.OK, created.StatusCode);
             Assert.Equal(HttpStatusCode.Conflict, again.StatusCode);
-            Assert.Equal("Engineer", Call(HttpMethod.Get, "/users/current/properties/fenvivex.userprofile%2523title", ALICE).Content.ReadAsStringAsync().Result);
+            Assert.Equal("Engineer", HostFixture.Text(Call(HttpMethod.Get, "/users/current/properties/fenvivex.userprofile%2523title", ALICE)));
         }
 
         [Fact]
         public void Update_then_delete_a_property() {
             Assert.Equal(HttpStatusCode.OK, Call(HttpMethod.Put, "/users/current/properties/fenvivex.userprofile%2523desk", ALICE, "7").StatusCode);
-            Assert.Equal("7", Call(HttpMethod.Get, "/users/current/properties/fenvivex.userprofile%2523desk", ALICE).Content.ReadAsStringAsync().Result);
+            Assert.Equal("7", HostFixture.Text(Call(HttpMethod.Get, "/users/current/properties/fenvivex.userprofile%2523desk", ALICE)));
 
             Assert.Equal(HttpStatusCode.OK, Call(HttpMethod.Delete, "/users/current/properties/fenvivex.userprofile%2523desk", ALICE).StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, Call(HttpMethod.Get, "/users/current/properties/fenvivex.userprofile%2523desk", ALICE).StatusCode);
@@ -80,7 +80,7 @@ namespace BackEnd.Tests {
             var refused = _host.Call(HttpMethod.Put, "/userprofile/users/current/properties", ALICE, HostFixture.XmlContent(Body("urn:custom.example#building")));
 
             Assert.Equal(HttpStatusCode.OK, done.StatusCode);
-            Assert.Equal("b", Call(HttpMethod.Get, "/users/current/properties/fenvivex.userprofile%2523building", ALICE).Content.ReadAsStringAsync().Result);
+            Assert.Equal("b", HostFixture.Text(Call(HttpMethod.Get, "/users/current/properties/fenvivex.userprofile%2523building", ALICE)));
             Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
         }
 
