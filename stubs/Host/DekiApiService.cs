@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using FenviVex.Deki;
 using FenviVex.Dream;
 using FenviVex.Tasking;
 using FenviVex.Web;
@@ -219,7 +220,7 @@ namespace BackEnd.Stubs {
         public IEnumerator<IYield> GetSubpages(DreamContext context, DreamMessage request, Result<DreamMessage> response) {
             return Answer(response, () => {
                 var page = FindPage(context);
-                var children = _pages.Where(child => child != page && Parent(child.Path) == page.Path)
+                var children = _pages.Where(child => child != page && Title.FromPrefixedDbPath(child.Path, null).GetParent()?.AsPrefixedDbPath() == page.Path)
                     .Skip(context.GetParam<int>("offset", 0)).Take(context.GetParam<int>("limit", 100)).ToList();
                 var doc = new XDoc("subpages").Attr("count", children.Count);
                 foreach(var child in children) {
@@ -355,10 +356,6 @@ namespace BackEnd.Stubs {
             _lastPageId = Math.Max(_lastPageId, page.Id);
             _pages.Add(page);
             return page;
-        }
-
-        private static string Parent(string path) {
-            return path.Length == 0 ? null : path.Substring(0, Math.Max(path.LastIndexOf('/'), 0));
         }
 
         // "=" and a path, decoded again, with no '/' at either end.
