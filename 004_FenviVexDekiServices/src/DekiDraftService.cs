@@ -761,7 +761,7 @@ namespace FenviVex.Deki.Services {
 
                     // draft file
                     string filename = item.ItemManifest["filename"].AsText;
-                    if(!_manifest[string.Format("file[filename = '{0}']", filename)].IsEmpty) {
+                    if(!_manifest[string.Format("manifest/file[filename = '{0}']", filename)].IsEmpty) {
 
                         // check to see if the file is new on the draft or if it modified an old file
                         int sourcePageId = _page["@id"].AsInt ?? 0;

@@ -112,6 +112,8 @@ namespace BackEnd.Tests {
             Assert.Equal("publish", (string)HostFixture.Xml(published).Attribute("operation"));
             Assert.Equal("Edited text.", Api(HttpMethod.Get, "/pages/" + page + "/contents").Value);
             Assert.Equal(2, Api(HttpMethod.Get, "/pages/" + page + "/files").Elements("file").Count());
+            Assert.Equal(1, (int)Api(HttpMethod.Get, "/pages/" + page + "/files/=notes.txt/revisions").Attribute("count"));
+            Assert.Equal("extra", HostFixture.Text(_host.Call(HttpMethod.Get, "/deki/pages/" + page + "/files/=extra.txt")));
             var authors = Api(HttpMethod.Get, "/pages/" + page + "/revisions").Elements("page").Select(p => (string)p.Element("user.author").Attribute("id")).ToList();
             Assert.Equal(new[] { "3", "2" }, authors.Skip(authors.Count - 2));
             Assert.Equal(HttpStatusCode.NotFound, _host.Call(HttpMethod.Get, "/deki/pages/" + draft).StatusCode);
