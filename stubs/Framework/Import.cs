@@ -62,7 +62,8 @@ namespace FenviVex.Deki.Import {
                     throw new DreamAbortException(reply.Value);
                 }
             }
-            var manifest = new XDoc("manifest").Start("page").Elem("title", page.Value.ToDocument()["title"].AsText).Elem("path", page.Value.ToDocument()["path"].AsText).End();
+            var pageDoc = page.Value.ToDocument();
+            var manifest = new XDoc("manifest").Start("page").Elem("title", pageDoc["title"].AsText).Elem("path", pageDoc["path"].AsText).End();
             foreach(var file in files.Value.ToDocument()["file"]) {
                 manifest.Start("file").Elem("filename", file["filename"].AsText).End();
             }
