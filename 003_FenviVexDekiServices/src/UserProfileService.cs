@@ -260,6 +260,7 @@ namespace FenviVex.Deki.Services {
             }
 
             var request = DreamContext.Current.Request;
+            Coroutine.Invoke(AuthorizePropertiesRequest, XUri.Decode(useridString), request, true, new Result()).Wait();
             var response = BuildAuthenticatedApiPlugFromRequest(request).At("users", useridString, "properties")
                                                                         .With("names", namesString)
                                                                         .With("apikey", _apikey)
@@ -488,6 +489,7 @@ namespace FenviVex.Deki.Services {
 
         protected override IEnumerator<IYield> Stop(Result result) {
             yield return Coroutine.Invoke(base.Stop, new Result());
+            result.Return();
         }
 
         #region IDreamServiceLicense Members

@@ -86,6 +86,13 @@ namespace FenviVex.Tasking {
             Finish(() => { });
         }
 
+        public void Wait() {
+            Block();
+            if(HasException) {
+                throw Exception;
+            }
+        }
+
         public Result Catch(AResult outer) {
             Catcher = outer;
             return this;
@@ -174,6 +181,7 @@ namespace FenviVex.Tasking {
 
         // Runs the iterator on this thread, waiting for each yielded result; a failed one stops the
         // coroutine and hands its exception to the result that caught it, or else to the coroutine's.
+        // The coroutine returns its own result.
         private static R Run<R>(Func<IEnumerator<IYield>> start, R result) where R : AResult {
             IEnumerator<IYield> iterator = null;
             try {
@@ -188,7 +196,6 @@ namespace FenviVex.Tasking {
                         }
                     }
                 }
-                (result as Result)?.Return();
             } catch(Exception e) {
                 result.Throw(e);
             } finally {

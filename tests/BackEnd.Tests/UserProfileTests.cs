@@ -1,7 +1,9 @@
+using System;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Text;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using Xunit;
 
@@ -109,8 +111,16 @@ namespace BackEnd.Tests {
             })) {
                 Assert.Equal(HttpStatusCode.Forbidden, closed.Call(HttpMethod.Get, "/userprofile/users/2/properties").StatusCode);
                 Assert.Equal(HttpStatusCode.Forbidden, closed.Call(HttpMethod.Get, "/userprofile/usersearch?q=*").StatusCode);
+                Assert.Equal(HttpStatusCode.Forbidden, closed.Call(HttpMethod.Post, "/userprofile/record?userid=2&names=phone").StatusCode);
                 Assert.Equal(HttpStatusCode.OK, closed.Call(HttpMethod.Get, "/userprofile/users/2/properties", ALICE).StatusCode);
             }
+        }
+
+        [Fact]
+        public async Task Stopping_the_host_stops_the_service() {
+            var host = new HostFixture();
+
+            await Task.Run(host.Dispose).WaitAsync(TimeSpan.FromSeconds(30));
         }
 
         [Fact]
