@@ -496,7 +496,7 @@ namespace FenviVex.Deki.Services {
 
                 // start copying
                 Result<BulkCopy> copyResult;
-                yield return _copier.CopyAsync(copyResult = new Result<BulkCopy>());
+                yield return _copier.CopyAsync(copyResult = new Result<BulkCopy>()).Catch();
                 Exception copyException = null;
 
                 // check result
@@ -795,13 +795,11 @@ namespace FenviVex.Deki.Services {
                 if(publishPathOverride != null) {
                     ret = publishPathOverride.AsPrefixedDbPath();
                 } else {
+                    // the property includes the title
+                    // format is: <path>/<title>
                     ret = draftProperty["publish-path"].AsText ?? String.Empty;
 
-                    if(!String.IsNullOrEmpty(ret)) {
-                        // the property in this case would include the title
-                        // format is: <path>/<title>
-                        ret = ret + "/" + draftProperty["title"].AsText;
-                    } else {
+                    if(String.IsNullOrEmpty(ret)) {
                         // fall back is to use the title
                         ret = draftProperty["title"].AsText;
                     }

@@ -26,6 +26,7 @@ namespace FenviVex.Tasking {
         public bool HasException { get { lock(_lock) { return _exception != null; } } }
         public Exception Exception { get { lock(_lock) { return _exception; } } }
         internal AResult Catcher { get; set; }
+        internal bool Caught { get; set; }
 
         //--- Methods ---
         public void Throw(Exception exception) {
@@ -141,6 +142,11 @@ namespace FenviVex.Tasking {
             return this;
         }
 
+        public Result<T> Catch() {
+            Caught = true;
+            return this;
+        }
+
         public Result<T> WhenDone(Action<Result<T>> action) {
             OnDone(() => action(this));
             return this;
@@ -180,8 +186,8 @@ namespace FenviVex.Tasking {
         }
 
         // Runs the iterator on this thread, waiting for each yielded result; a failed one stops the
-        // coroutine and hands its exception to the result that caught it, or else to the coroutine's.
-        // The coroutine returns its own result.
+        // coroutine and hands its exception to the result that caught it, or else to the coroutine's,
+        // unless it was caught with Catch(). The coroutine returns its own result.
         private static R Run<R>(Func<IEnumerator<IYield>> start, R result) where R : AResult {
             IEnumerator<IYield> iterator = null;
             try {
@@ -189,7 +195,7 @@ namespace FenviVex.Tasking {
                 while(iterator.MoveNext()) {
                     if(iterator.Current is AResult yielded) {
                         yielded.Block();
-                        if(yielded.HasException) {
+                        if(yielded.HasException && !yielded.Caught) {
                             yielded.Catcher?.Throw(yielded.Exception);
                             result.Throw(yielded.Exception);
                             return result;
