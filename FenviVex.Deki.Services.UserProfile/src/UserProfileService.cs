@@ -419,8 +419,7 @@ namespace FenviVex.Deki.Services {
             // attribute.
             foreach(var propertyDoc in userResults["//property"]) {
                 if(!AuthorizePropertyNamespace(propertyDoc["@name"].AsText)) {
-                    var countAttr = propertyDoc.Parent["@count"].AsInt;
-                    var count = (countAttr.HasValue ? countAttr.GetValueOrDefault() : 0) - 1;
+                    var count = (propertyDoc.Parent["@count"].AsInt ?? 0) - 1;
                     if(count > 0) {
                         propertyDoc.Parent["@count"].ReplaceValue(count);
                     } else {
@@ -442,8 +441,7 @@ namespace FenviVex.Deki.Services {
                 // Users whose properties element is empty and has no count are fetched again one
                 // at a time, so a search costs one extra API call per such user.
                 if(user["properties"].Elements.IsEmpty && user["properties/@count"].IsEmpty) {
-                    var userIdValue = user["@id"].AsInt;
-                    int userid = userIdValue.HasValue ? userIdValue.GetValueOrDefault() : 0;
+                    int userid = user["@id"].AsInt ?? 0;
                     // A missing or unreadable id becomes 0 and is only logged; the lookup still
                     // runs with 0 and any failure aborts the whole search.
                     if(userid == 0) {
