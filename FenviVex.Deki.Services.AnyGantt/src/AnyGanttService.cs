@@ -68,7 +68,7 @@ namespace FenviVex.Deki.Services {
             bool static_id = (id != null);
             id = id ?? StringUtil.CreateAlphaNumericKey(8);
             // The escaped form goes into script strings, while the div gets the raw id.
-            string _id = StringUtil.EscapeString(id);
+            string escapedId = StringUtil.EscapeString(id);
 
             StringBuilder builder = new StringBuilder();
             builder.AppendLine(StringUtil.ReplaceAll(
@@ -81,8 +81,8 @@ chart.height = '{height}';", new[] {
                 "{height}", AsSize(height ?? 300f)
             }));
             if (static_id) {
-                builder.AppendLine("window['{id}'] = chart;".Replace("{id}", _id));
-                builder.AppendLine("chart.addEventListener(null, function(d) { Deki.publish('{id}', d); });".Replace("{id}", _id));
+                builder.AppendLine("window['{id}'] = chart;".Replace("{id}", escapedId));
+                builder.AppendLine("chart.addEventListener(null, function(d) { Deki.publish('{id}', d); });".Replace("{id}", escapedId));
             }
             if (xmlData != null) {
                 // Line breaks are removed and the data escaped because it is embedded in a
@@ -91,7 +91,7 @@ chart.height = '{height}';", new[] {
             } else if (xmlUri != null) {
                 builder.AppendLine("chart.setXMLFile('{source}');".Replace("{source}", StringUtil.EscapeString(xmlUri.ToString())));
             }
-            builder.AppendLine("chart.write('{id}');".Replace("{id}", _id));
+            builder.AppendLine("chart.write('{id}');".Replace("{id}", escapedId));
 
             // The chart script goes in "tail" so that it comes after the div that chart.write
             // targets.
@@ -118,9 +118,7 @@ chart.height = '{height}';", new[] {
 
         [DreamFeature("GET:res//*", "Retrieve AnyChart resource")]
         public IEnumerator<IYield> GetModules(DreamContext context, DreamMessage request, Result<DreamMessage> response) {
-            string[] suffixes;
-
-            suffixes = context.GetSuffixes(UriPathFormat.Original);
+            string[] suffixes = context.GetSuffixes(UriPathFormat.Original);
             // Rejecting ".." matters because the segments are joined into an embedded resource
             // name below.
             if (suffixes.Contains("..")) {
