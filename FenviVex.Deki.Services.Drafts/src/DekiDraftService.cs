@@ -523,7 +523,7 @@ namespace FenviVex.Deki.Services {
                             var blankPlug = _dekiApi.At("pages", "=" + XUri.DoubleEncodeSegment(_targetTitle)).At("contents")
                                 .With("abort", "never")
                                 .With("title", _page["title"].AsText);
-                            yield return msgResult = blankPlug.With("edittime", DateTime.UtcNow.ToUniversalTime().ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture.DateTimeFormat))
+                            yield return msgResult = blankPlug.With("edittime", DateTime.UtcNow.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture.DateTimeFormat))
                                 .With("overwrite", true).With("comment", "Updated by draft service").PostAsync(currentDraftContents.ToDocument());
                             if(!msgResult.Value.IsSuccessful) {
                                 copyException = new DreamAbortException(msgResult.Value);
@@ -557,7 +557,7 @@ namespace FenviVex.Deki.Services {
                     if(String.IsNullOrEmpty(draftText)) {
                         draftText = NEWDRAFTDEFAULTCONTENTS;
                     }
-                    yield return msgResult = _dekiApi.At("pages", draftPath.AsApiParam()).At("contents").With("title", draftTitle).With("abort", "never").With("edittime", DateTime.UtcNow.ToUniversalTime().ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture.DateTimeFormat))
+                    yield return msgResult = _dekiApi.At("pages", draftPath.AsApiParam()).At("contents").With("title", draftTitle).With("abort", "never").With("edittime", DateTime.UtcNow.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture.DateTimeFormat))
                                 .PostAsync(DreamMessage.Ok(MimeType.TEXT_UTF8, draftText));
                     if(!msgResult.Value.IsSuccessful) {
                         createException = new DreamAbortException(msgResult.Value);
@@ -654,7 +654,6 @@ namespace FenviVex.Deki.Services {
                 uint draftPageId = _page["@id"].AsUInt ?? 0;
                 uint targetPageId = _manifest["manifest/page/id"].AsUInt ?? 0;
                 string targetPagePath = DeterminePublishPath(draftInfo, publishPathOverride);
-                BulkCopy.CopyInterceptDelegate copyInterceptor = DraftPublishCopyInterceptor;
                 XDoc exportRequest = new XDoc("export").Start("page").Attr("id", draftPageId).Attr("recursive", false).End();
 
                 Result<BulkCopy> bulkCopyResult = new Result<BulkCopy>();
@@ -667,7 +666,7 @@ namespace FenviVex.Deki.Services {
                 }
                 
                 _copier = bulkCopyResult.Value;
-                _copier.RegisterCopyIntercept(copyInterceptor);
+                _copier.RegisterCopyIntercept(DraftPublishCopyInterceptor);
                 yield return _copier.CopyAsync(new Result<BulkCopy>());
 
                 // if page wasn't imported directly to the existing target, determine the id of the new page
@@ -720,7 +719,7 @@ namespace FenviVex.Deki.Services {
                 foreach(uint author in authors) {
                     var plug = _dekiApi.At("pages", targetPageId.ToString());
                     plug = plug.At("contents").With("abort", "never").With("title", pageContents["@title"].AsText);
-                    yield return msgResult = plug.With("edittime", DateTime.UtcNow.ToUniversalTime().ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture.DateTimeFormat)).With(IMPERSONATE_USER_QUERYNAME, author).With("apikey", _apikey).With("comment", "Contributed to draft")
+                    yield return msgResult = plug.With("edittime", DateTime.UtcNow.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture.DateTimeFormat)).With(IMPERSONATE_USER_QUERYNAME, author).With("apikey", _apikey).With("comment", "Contributed to draft")
                         .With("overwrite", true).PostAsync(pageContents);
                     msg = msgResult.Value;
                 }
